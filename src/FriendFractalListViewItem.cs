@@ -125,9 +125,9 @@ namespace FractalZoom
         }
 
         /// <summary>
-        /// Visibility is only ever switched on here, so a count that falls to zero leaves the
-        /// earlier label showing. The like button and the count controls are always hidden
-        /// afterwards.
+        /// Sets every like control for the state given. Liked by the user: the already-liked image
+        /// and its label, in the like button's place. Not liked: the like button, with the count
+        /// image and likeCountLabel beside it. Either count shows only when it is not zero.
         /// </summary>
         public void SetLikeState(int likedCount, bool fLikedByUser)
         {
@@ -144,18 +144,18 @@ namespace FractalZoom
             else if (likedCount >= 1000)
                 alreadyLikedCountLabel.Content = "999+people";
 
-            if (fShowLikeCount)
-            {
-                alreadyLikedImage.Visibility = Visibility.Visible;
-                alreadyLikedCountLabel.Visibility = Visibility.Visible;
-            }
+            Visibility likedVisibility = fLikedByUser && fShowLikeCount ? Visibility.Visible : Visibility.Hidden;
+            alreadyLikedImage.Visibility = likedVisibility;
+            alreadyLikedCountLabel.Visibility = likedVisibility;
 
-            //Hide the like button
-            likeButtonImage.Visibility = Visibility.Hidden;
+            //Show the like button unless the user already likes the fractal
+            likeButtonImage.Visibility = fLikedByUser ? Visibility.Hidden : Visibility.Visible;
 
-            //Hide the like count image and label
-            likeCountImage.Visibility = Visibility.Hidden;
-            likeCountLabel.Visibility = Visibility.Hidden;
+            //Show the like count image and label beside it
+            likeCountLabel.Content = likedCount;
+            Visibility countVisibility = !fLikedByUser && fShowLikeCount ? Visibility.Visible : Visibility.Hidden;
+            likeCountImage.Visibility = countVisibility;
+            likeCountLabel.Visibility = countVisibility;
         }
 
         /// <summary>
