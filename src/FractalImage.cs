@@ -150,11 +150,23 @@ namespace FractalZoom
             fractalGenerator = new CPUFractalGenerator();
         }
 
+        public override void SetDisplaySize(int width, int height)
+        {
+            // A collapsed container has no pixels to draw, and a bitmap needs at least one, so the
+            // picture keeps its last size until the container opens again.
+            if (width == 0 || height == 0)
+                return;
+            base.SetDisplaySize(width, height);
+            fractalBitmap = new WriteableBitmap(width, height, 0, 0, PixelFormats.Bgra32, null);
+            Source = fractalBitmap;
+            RenderFractal();
+        }
+
         public override void RenderFractal()
         {
             byte[] imageBytes = fractalGenerator.RenderFractalToArray(DisplayWidth, DisplayHeight, FractalCR, FractalCI, FractalWidth, FractalXCenter, FractalYCenter);
-            // Stride is four bytes per Bgra32 pixel. The bitmap keeps its size from construction,
-            // so the display size must not exceed it.
+            // Stride is four bytes per Bgra32 pixel. SetDisplaySize makes a bitmap of each new
+            // size, so the bitmap always has the display size.
             fractalBitmap.WritePixels(new Int32Rect(0, 0, DisplayWidth, DisplayHeight), imageBytes, DisplayWidth * 4, 0);
         }
     }
