@@ -247,11 +247,12 @@ namespace Facebook
         }
 
         /// <summary>
-        /// A node's strings and numbers; an album also tells how many photos it holds.
+        /// A node's strings, without its edges and photo bytes; an album also tells how many photos
+        /// it holds.
         /// </summary>
         private static Dictionary<string, object> Answer(Dictionary<string, object> node)
         {
-            var answer = node.Where(field => field.Value is string || field.Value is int)
+            var answer = node.Where(field => field.Value is string)
                              .ToDictionary(field => field.Key, field => field.Value);
             if (node.ContainsKey("photos"))
                 answer["count"] = Edge(node, "photos").Count;
