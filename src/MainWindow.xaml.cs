@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Windows.Input;
 using System.Windows.Controls;
 using System.Diagnostics;
+using System.Globalization;
 
 
 namespace FractalZoom
@@ -157,11 +158,11 @@ namespace FractalZoom
 
         void UpdateFractalSettingsView()
         {
-            // Eight decimals are shown here for exact values. During zoom, UpdateScene shows only
-            // three per frame.
-            widthTextBox.Text = fractalImage.FractalWidth.ToString("F8");
-            xCenterTextBox.Text = fractalImage.FractalXCenter.ToString("F8");
-            yCenterTextBox.Text = fractalImage.FractalYCenter.ToString("F8");
+            // The round-trip format shows the exact values, so the update button reads back the
+            // same view however deep it is.
+            widthTextBox.Text = fractalImage.FractalWidth.ToString("R");
+            xCenterTextBox.Text = fractalImage.FractalXCenter.ToString("R");
+            yCenterTextBox.Text = fractalImage.FractalYCenter.ToString("R");
             cRealTextBox.Text = fractalImage.FractalCR.ToString();
             cImaginaryTextBox.Text = fractalImage.FractalCI.ToString();
         }
@@ -235,10 +236,11 @@ namespace FractalZoom
                         fractalImage.ZoomOut(zoomSpeed);
                     }
 
-                    // Three decimals keep the per-frame text update short while zooming.
-                    widthTextBox.Text = fractalImage.FractalWidth.ToString("F3");
-                    xCenterTextBox.Text = fractalImage.FractalXCenter.ToString("F3");
-                    yCenterTextBox.Text = fractalImage.FractalYCenter.ToString("F3");
+                    // The round-trip format keeps every digit, so pressing the update button after a
+                    // deep zoom keeps the width and centre as they are.
+                    widthTextBox.Text = fractalImage.FractalWidth.ToString("R");
+                    xCenterTextBox.Text = fractalImage.FractalXCenter.ToString("R");
+                    yCenterTextBox.Text = fractalImage.FractalYCenter.ToString("R");
 
                 }
             }
@@ -251,13 +253,13 @@ namespace FractalZoom
                     // Each frame moves cR by this fixed step. At 60 FPS that is 0.006 per second,
                     // so the speed depends on the frame rate.
                     fractalImage.AnimateCR(cRealAnimation == CAnimationDirection.Up ? ANIMATION_DELTA : -ANIMATION_DELTA);
-                    cRealTextBox.Text = fractalImage.FractalCR.ToString("F3");
+                    cRealTextBox.Text = fractalImage.FractalCR.ToString("R");
                 }
 
                 if (cImaginaryAnimation != CAnimationDirection.None)
                 {
                     fractalImage.AnimateCI(cImaginaryAnimation == CAnimationDirection.Up ? ANIMATION_DELTA : -ANIMATION_DELTA);
-                    cImaginaryTextBox.Text = fractalImage.FractalCI.ToString("F3");
+                    cImaginaryTextBox.Text = fractalImage.FractalCI.ToString("R");
                 }
             }
         }
@@ -548,23 +550,23 @@ namespace FractalZoom
                 // check if the image has the format of our generated caption
                 if (splitParts.Length < 11 || splitParts[1] != "cR")
                     return;
-                cR = (float)Convert.ToDouble(splitParts[2]);
+                cR = (float)Convert.ToDouble(splitParts[2], CultureInfo.InvariantCulture);
 
                 if (splitParts[3] != "cI")
                     return;
-                cI = (float)Convert.ToDouble(splitParts[4]);
+                cI = (float)Convert.ToDouble(splitParts[4], CultureInfo.InvariantCulture);
 
                 if (splitParts[5] != "width")
                     return;
-                fractalWidth = Convert.ToDouble(splitParts[6]);
+                fractalWidth = Convert.ToDouble(splitParts[6], CultureInfo.InvariantCulture);
 
                 if (splitParts[7] != "xCenter")
                     return;
-                fractalXCenter = Convert.ToDouble(splitParts[8]);
+                fractalXCenter = Convert.ToDouble(splitParts[8], CultureInfo.InvariantCulture);
 
                 if (splitParts[9] != "yCenter")
                     return;
-                fractalYCenter = Convert.ToDouble(splitParts[10]);
+                fractalYCenter = Convert.ToDouble(splitParts[10], CultureInfo.InvariantCulture);
 
                  // Check if we already include the fractal
                 FriendFractalListViewItem v = friendsFractalList.FindFractal(photoID);
@@ -599,7 +601,7 @@ namespace FractalZoom
             uploadFractalButton.IsEnabled = false;
 
             // Save the fractalImage to a temporary file
-            String tempPhotoFile = Path.GetTempFileName() + ".jpg";
+            String tempPhotoFile = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".jpg");
             SaveFractalToFile(tempPhotoFile);
 
             // Get the albums.
@@ -673,8 +675,10 @@ namespace FractalZoom
         {
             // This format must stay in step with the parser in ProcessPhoto, which expects this
             // exact key order and the separators ' ', '=' and ','. Changing a key name, the order
-            // or a separator means friends' uploads are no longer recognised.
-            return String.Format("FractalZoom cR={0:G},cI={1:G},width={2:G},xCenter={3:G},yCenter={4:G}",
+            // or a separator means friends' uploads are no longer recognised. Numbers are written
+            // in the invariant culture, which the parser also reads, so a decimal comma never
+            // splits them.
+            return String.Format(CultureInfo.InvariantCulture, "FractalZoom cR={0:G},cI={1:G},width={2:G},xCenter={3:G},yCenter={4:G}",
                         fractalImage.FractalCR,
                         fractalImage.FractalCI,
                         fractalImage.FractalWidth,
