@@ -104,7 +104,7 @@ namespace FractalZoom
 
             fractalGenerator = new GPUFractalGenerator(gpu);
 
-            renderingHelper = new SurfaceQueueInteropHelper(gpu.D3DDevice);
+            renderingHelper = new SurfaceQueueInteropHelper(gpu.Device);
             renderingHelper.D3DImage = d3dImage;
             renderingHelper.RenderD2D = GenerateFractal;
             // The window handle is read here, so parentWindow needs a handle already when this

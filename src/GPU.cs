@@ -51,14 +51,6 @@ namespace FractalZoom
             }
         }
 
-        /// <summary>
-        /// Returns the same device as the Device property.
-        /// </summary>
-        internal D3DDevice D3DDevice
-        {
-            get { return device; }
-        }
-
         internal void RunComputeShader(ComputeShader shader, ShaderResourceView[] views, UnorderedAccessView[] unordered, D3DBuffer[] constantBuffers, uint x, uint y, uint z) //executes a shader
         {
             var computeStage = context.CS;
