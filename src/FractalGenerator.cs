@@ -129,25 +129,25 @@ namespace FractalZoom
                 fractalXStart = fractalXCenter - fractalWidth / 2
             };
 
-            short[] backgroundMemory = null;
+            short[] iterationCounts = null;
             // Four bytes per pixel with tightly packed rows, which matches the rowPitch of
             // displayWidth * 4 passed below.
-            byte[] frontMemory = new byte[displayWidth * displayHeight * 4];
+            byte[] pixels = new byte[displayWidth * displayHeight * 4];
 
-            backgroundMemory = this.ComputeIterationCountsOnCPU(settings);
+            iterationCounts = this.ComputeIterationCountsOnCPU(settings);
 
             // Pins the array so the garbage collector cannot move it while the pointer writes run.
-            fixed (byte* frontMemoryPtr = frontMemory)
+            fixed (byte* pixelsPtr = pixels)
             {
-                this.ComputeColorsOnCPU(settings, backgroundMemory, frontMemoryPtr, (uint)(displayWidth * 4));
+                this.ComputeColorsOnCPU(settings, iterationCounts, pixelsPtr, (uint)(displayWidth * 4));
             }
 
-            return frontMemory;
+            return pixels;
         }
 
         private unsafe void ComputeColorsOnCPU(FractalSettings settings, short[] iterationCounts, byte* outputBuffer, uint rowPitch)
         {
-            var colorMapLength = settings.colorMapBandWidth;
+            var colorMapBandWidth = settings.colorMapBandWidth;
             int idx = 0;
             byte* rowPtr = outputBuffer;
             for (int i = 0; i < settings.displayHeight; ++i)
@@ -157,9 +157,9 @@ namespace FractalZoom
                     // For example, a count of 100 with a band of 14.66 gives index 6 and a float
                     // remainder of about 12.06, which is truncated to 12. That makes the weight 12
                     // / 14.66 ≈ 0.82, so the pixel is about 18% entry 6 and 82% entry 7.
-                    int colorindex = (int)(iterationCounts[idx] / colorMapLength);
-                    int colorMapRemainder = (int)(iterationCounts[idx] % colorMapLength);
-                    float colorMapPercentage = colorMapRemainder / colorMapLength;
+                    int colorindex = (int)(iterationCounts[idx] / colorMapBandWidth);
+                    int colorMapRemainder = (int)(iterationCounts[idx] % colorMapBandWidth);
+                    float colorMapPercentage = colorMapRemainder / colorMapBandWidth;
                     float complementToOnePercentage = 1.0f - colorMapPercentage;
 
                     byte blue1 = this.colorMap[colorindex].blue;
@@ -190,7 +190,7 @@ namespace FractalZoom
         private short[] ComputeIterationCountsOnCPU(FractalSettings settings)
         {
             // Row-major: the count for pixel (row i, column j) is stored at i * displayWidth + j.
-            short[] backgroundMemory = new short[settings.displayWidth * settings.displayHeight];
+            short[] iterationCounts = new short[settings.displayWidth * settings.displayHeight];
 
             for (int i = 0; i < settings.displayHeight; ++i)
             {
@@ -212,10 +212,10 @@ namespace FractalZoom
 
                         // These two lines give the real and imaginary parts of z², computed before
                         // zX is overwritten.
-                        double twoSquaredMinus = zX * zX - zY * zY;
-                        double twoMultReAndIm = 2 * zX * zY;
-                        zX = twoSquaredMinus + cR;
-                        zY = twoMultReAndIm + cI;
+                        double zSquaredReal = zX * zX - zY * zY;
+                        double zSquaredImaginary = 2 * zX * zY;
+                        zX = zSquaredReal + cR;
+                        zY = zSquaredImaginary + cI;
 
                         if (zX * zX + zY * zY > settings.blowoutValueSqr)
                         {
@@ -225,10 +225,10 @@ namespace FractalZoom
                         ++iterationCount;
 
                     }
-                    backgroundMemory[i * settings.displayWidth + j] = iterationCount;
+                    iterationCounts[i * settings.displayWidth + j] = iterationCount;
                 }
             }
-            return backgroundMemory;
+            return iterationCounts;
         }
     }
 }

@@ -17,7 +17,7 @@ namespace FractalZoom
         private GPU gpu;
 
         private ComputeShader generateFractalShader;
-        private D3DBuffer constanBuffer;
+        private D3DBuffer constantBuffer;
 
         private D3DBuffer computeColorMapBuffer;
         private ShaderResourceView computeColorMapView;
@@ -50,10 +50,10 @@ namespace FractalZoom
                 generateFractalShader.Dispose();
                 generateFractalShader = null;
             }
-            if (constanBuffer != null)
+            if (constantBuffer != null)
             {
-                constanBuffer.Dispose();
-                constanBuffer = null;
+                constantBuffer.Dispose();
+                constantBuffer = null;
             }
             if (computeColorMapBuffer != null)
             {
@@ -76,7 +76,7 @@ namespace FractalZoom
                 CpuAccessFlags = 0,
                 Usage = Usage.Default
             };
-            constanBuffer = gpu.Device.CreateBuffer(constantBufferDesc);
+            constantBuffer = gpu.Device.CreateBuffer(constantBufferDesc);
 
             // The color map is pinned so its address stays fixed while CreateBuffer copies the
             // initial data from it.
@@ -198,7 +198,7 @@ namespace FractalZoom
             this.gpu.RunComputeShader(this.generateFractalShader,
                 new ShaderResourceView[] { computeColorMapView },
                 new UnorderedAccessView[] { fractalOutputView },
-                new D3DBuffer[] { constanBuffer },
+                new D3DBuffer[] { constantBuffer },
                 dispatchWidth, dispatchHeight, 1);
             return fractalTexture;
         }
@@ -209,7 +209,7 @@ namespace FractalZoom
             // UpdateSubresource call; the buffer size is taken from the marshaled size of
             // FractalSettings.
             FractalSettings* pSettings = &settings;
-            gpu.Context.UpdateSubresource(constanBuffer, 0, (IntPtr)pSettings, 0, 0);
+            gpu.Context.UpdateSubresource(constantBuffer, 0, (IntPtr)pSettings, 0, 0);
         }
     }
 }

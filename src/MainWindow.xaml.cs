@@ -53,7 +53,7 @@ namespace FractalZoom
         Stopwatch fpsTimer = new Stopwatch();
         long frameCount = 0;
 
-        bool fRenderingContinously = false;
+        bool fRenderingContinuously = false;
 
         enum CAnimationDirection
         {
@@ -131,7 +131,7 @@ namespace FractalZoom
 
                 renderingModeTextBox.Text = "GPU";
 
-                fRenderingContinously = true;
+                fRenderingContinuously = true;
                 BeginRenderingScene();
             }
             else
@@ -270,7 +270,7 @@ namespace FractalZoom
             UpdateFractalSettingsView();
             // In continuous mode the next frame picks up the new settings, so an explicit render
             // is needed only in static mode.
-            if (!fRenderingContinously)
+            if (!fRenderingContinuously)
             {
                 UpdateStaticFractal();
             }
@@ -286,7 +286,7 @@ namespace FractalZoom
                 double.Parse(yCenterTextBox.Text)
                 );
 
-            if (!fRenderingContinously)
+            if (!fRenderingContinuously)
             {
                 UpdateStaticFractal();
             }
@@ -469,8 +469,8 @@ namespace FractalZoom
             ProcessFacebookUser(facebookUserID);
 
             // for each friend look for the album.
-            dynamic me = fbApp.Get(facebookUserID + "/friends");
-            foreach (var friend in me["data"]) {
+            dynamic friends = fbApp.Get(facebookUserID + "/friends");
+            foreach (var friend in friends["data"]) {
                 String friendID = friend["id"];
                 ProcessFacebookUser(friendID);
             }
@@ -569,13 +569,13 @@ namespace FractalZoom
                 fractalYCenter = Convert.ToDouble(splitParts[10], CultureInfo.InvariantCulture);
 
                  // Check if we already include the fractal
-                FriendFractalListViewItem v = friendsFractalList.FindFractal(photoID);
+                FriendFractalListViewItem listedFractal = friendsFractalList.FindFractal(photoID);
                 // FindFractal is called here from the worker thread. A photo that is already
                 // listed only has its like state refreshed; it is never added twice.
-                if (v != null) {
+                if (listedFractal != null) {
                     // update the like-count state.
                     Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal,
-                        (Action)(() => v.SetLikeState(likedCount, fLikedByUser))
+                        (Action)(() => listedFractal.SetLikeState(likedCount, fLikedByUser))
                     );
 
                     return;
@@ -641,12 +641,12 @@ namespace FractalZoom
                 photoParams["message"] = captionStr2;
 
                 // post a photo back to facebook.
-                dynamic result2 = fbApp.Post(albumID + "/photos", photoParams);
+                dynamic postedPhoto = fbApp.Post(albumID + "/photos", photoParams);
                 // The temporary JPEG is removed only after the post has read it.
                 File.Delete(tempPhotoFile);
 
                 // the post action does not include the time added.. so we need a get anyway.
-                dynamic photo = fbApp.Get(result2["id"]);
+                dynamic photo = fbApp.Get(postedPhoto["id"]);
                 DateTime time = Convert.ToDateTime(photo["created_time"]);
 
                 Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, (Action)(() =>
