@@ -129,12 +129,11 @@ namespace FractalZoom
                 fractalXStart = fractalXCenter - fractalWidth / 2
             };
 
-            short[] iterationCounts = null;
             // Four bytes per pixel with tightly packed rows, which matches the rowPitch of
             // displayWidth * 4 passed below.
             byte[] pixels = new byte[displayWidth * displayHeight * 4];
 
-            iterationCounts = this.ComputeIterationCountsOnCPU(settings);
+            short[] iterationCounts = this.ComputeIterationCountsOnCPU(settings);
 
             // Pins the array so the garbage collector cannot move it while the pointer writes run.
             fixed (byte* pixelsPtr = pixels)
@@ -175,10 +174,10 @@ namespace FractalZoom
                     byte red2 = this.colorMap[colorindex + 1].red;
                     byte red = (byte)(red1 * complementToOnePercentage + red2 * colorMapPercentage);
 
-                    *(byte*)(rowPtr + j * 4 + 0) = blue;
-                    *(byte*)(rowPtr + j * 4 + 1) = green;
-                    *(byte*)(rowPtr + j * 4 + 2) = red;
-                    *(byte*)(rowPtr + j * 4 + 3) = 255;
+                    *(rowPtr + j * 4 + 0) = blue;
+                    *(rowPtr + j * 4 + 1) = green;
+                    *(rowPtr + j * 4 + 2) = red;
+                    *(rowPtr + j * 4 + 3) = 255;
                     ++idx;
                 }
                 // Rows advance by rowPitch, so the output stride may exceed width * 4; in this

@@ -73,7 +73,7 @@ namespace FractalZoom
         {
             // Inverse of one ZoomIn step with the same factor: width 2 at factor 0.5 goes back to
             // 4. Factor 1 divides by zero, and a factor above 1 gives a negative width.
-            FractalWidth = (FractalWidth * 1.0 / (1.0 - zoomFactor));
+            FractalWidth = FractalWidth / (1.0 - zoomFactor);
         }
         public void AnimateCR(float delta)
         {

@@ -179,7 +179,7 @@ namespace FractalZoom
             {
                 cR = cR,
                 cI = cI,
-                blowoutValueSqr = 10.0,
+                blowoutValueSqr = BLOWOUT_VALUE_SQR,
                 maxIterationCount = MAX_ITERATION_COUNT,
                 colorMapBandWidth = COLOR_MAP_BANDWIDTH,
                 displayWidth = displayWidth,

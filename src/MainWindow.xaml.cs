@@ -585,7 +585,7 @@ namespace FractalZoom
                 CPUFractalGenerator generator = new CPUFractalGenerator();
                 // The thumbnail is rendered on the worker thread before the dispatch, so the UI
                 // thread only has to insert the finished bytes.
-                byte[] fractalBitmap = generator.RenderFractalToArray(120, 80, cR, cI, fractalWidth, fractalXCenter, fractalYCenter);
+                byte[] fractalBitmap = generator.RenderFractalToArray(FriendFractalListViewItem.FRIEND_FRACTAL_DISPLAY_WIDTH, FriendFractalListViewItem.FRIEND_FRACTAL_DISPLAY_HEIGHT, cR, cI, fractalWidth, fractalXCenter, fractalYCenter);
 
                 Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal,
                     (Action)(() => friendsFractalList.AddFractal(firstName, lastName, photoID, fractalBitmap, time, cR, cI, fractalWidth, fractalXCenter, fractalYCenter, likedCount, fLikedByUser))
@@ -630,15 +630,14 @@ namespace FractalZoom
                     FileName = tempPhotoFile,
                     ContentType = "multipart/form-data"
                 };
-                obj.SetValue((File.ReadAllBytes(tempPhotoFile)));
+                obj.SetValue(File.ReadAllBytes(tempPhotoFile));
 
-                String captionStr = BuildCaptionString();
                 Dictionary<String, object> photoParams = new Dictionary<string, object>();
                 photoParams["source"] = obj;
                 // The message sent is the same string that is handed to ProcessPhoto afterwards,
                 // so the local entry matches what was posted.
-                String captionStr2 = BuildCaptionString();
-                photoParams["message"] = captionStr2;
+                String caption = BuildCaptionString();
+                photoParams["message"] = caption;
 
                 // post a photo back to facebook.
                 dynamic postedPhoto = fbApp.Post(albumID + "/photos", photoParams);
@@ -660,7 +659,7 @@ namespace FractalZoom
                         facebookUserFirstName,
                         facebookUserLastName,
                         photo["id"],
-                        captionStr2,
+                        caption,
                         time,
                         0,
                         false
