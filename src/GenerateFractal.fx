@@ -51,10 +51,10 @@ void main(uint3 id : SV_DispatchThreadID)
     int iterationCount = 0;
     while (iterationCount < maxIterationCount)
     {
-        double twoSquaredMinus = zX * zX - zY * zY;
-        double twoMultReAndIm = 2 * zX * zY;
-        zX = twoSquaredMinus + cReal;
-        zY = twoMultReAndIm + cImaginary;
+        double zSquaredReal = zX * zX - zY * zY;
+        double zSquaredImaginary = 2 * zX * zY;
+        zX = zSquaredReal + cReal;
+        zY = zSquaredImaginary + cImaginary;
 
         if (zX * zX + zY * zY > blowoutValueSqr)
             break;
